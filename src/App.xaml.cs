@@ -1,0 +1,2 @@
+using System.Windows;
+namespace PCCleaner;public partial class App:Application{}
