@@ -1,0 +1,1 @@
+namespace PCCleaner;public record StartupProgram(string Name,string Value,string Key,string Scope);
