@@ -275,7 +275,7 @@ $list | ConvertTo-Json -Depth 2
 
     private void BtnClose_Click(object s, RoutedEventArgs e) => Close();
 
-    private static string RunPS(string cmd)
+    internal static string RunPS(string cmd, int timeoutMs = 30000)
     {
         // Forces UTF-8 on the PowerShell side to match StandardOutputEncoding, so accented names
         // and the "Système" scope survive the pipe.
@@ -302,15 +302,14 @@ $list | ConvertTo-Json -Depth 2
             p.Start();
             p.StandardInput.WriteLine(prefix + cmd);
             p.StandardInput.Close();
-            // Both streams are read to the end before waiting, so the 30-second limit only applies
-            // after the process has already closed its output; stderr is read after stdout, which
-            // can stall if stderr fills its buffer first.
-            var searchOut = p.StandardOutput.ReadToEnd();
-            var searchErr = p.StandardError.ReadToEnd();
+            // Both streams are read while waiting, so the time limit (30 seconds unless the caller
+            // gives its own) counts from the start and neither stream can stall the other.
+            var searchOut = p.StandardOutput.ReadToEndAsync();
+            var searchErr = p.StandardError.ReadToEndAsync();
             // On timeout the process is killed and the caller gets "Timeout" instead of script
             // output.
-            if (!p.WaitForExit(30000)) { p.Kill(); return "Timeout"; }
-            return (searchOut + searchErr).Trim();
+            if (!p.WaitForExit(timeoutMs)) { p.Kill(); return "Timeout"; }
+            return (searchOut.Result + searchErr.Result).Trim();
         }
         catch (Exception ex) { return $"Erreur: {ex.Message}"; }
     }
