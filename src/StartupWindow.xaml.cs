@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -51,7 +52,7 @@ $keys = @(
 foreach ($key in $keys) {
   if (Test-Path $key) {
     $props = Get-ItemProperty $key -ErrorAction SilentlyContinue
-    $props.PSObject.Properties | Where-Object { $_.Name -notmatch '^PS' } | ForEach-Object {
+    $props.PSObject.Properties | Where-Object { $_.Name -notin 'PSPath','PSParentPath','PSChildName','PSDrive','PSProvider' } | ForEach-Object {
       $list += [PSCustomObject]@{
         Name  = $_.Name
         Value = $_.Value
@@ -261,13 +262,13 @@ $list | ConvertTo-Json -Depth 2
     {
         // Bloquer explicitement les caractères de commande PowerShell
         if (name.Any(c => c == '\0' || c == '\n' || c == '\r' || c == '&' || c == ';' || c == '|'))
-            return "Erreur: nom invalide";
+            return "Write-Host 'Erreur: nom invalide'";
 
-        // Backtick is doubled first so the escapes added for quote and dollar are not themselves
-        // re-escaped; inside a double-quoted PowerShell string these three are the characters that
-        // would end the string or start an expansion.
-        var safeName = name.Replace("`", "``").Replace("\"", "`\"").Replace("$", "`$");
-        var safeKey  = key.Replace("`", "``").Replace("\"", "`\"").Replace("$", "`$");
+        // Inside a double-quoted PowerShell string, backtick, dollar and the double quotes (PowerShell
+        // also ends the string at the typographic ones) escape, expand or end it, so each gets a
+        // backtick in one pass.
+        var safeName = Regex.Replace(name, "[`$\"\u201C\u201D\u201E]", "`$0");
+        var safeKey  = Regex.Replace(key, "[`$\"\u201C\u201D\u201E]", "`$0");
         // -LiteralPath stops wildcard matching in the key path; -ErrorAction Stop turns a missing
         // value into a caught exception so the output starts with "Erreur:".
         return $"try {{\n  Remove-ItemProperty -LiteralPath \"{safeKey}\" -Name \"{safeName}\" -ErrorAction Stop\n  Write-Host 'OK'\n}} catch {{\n  Write-Host \"Erreur: $($_.Exception.Message)\"\n}}";
