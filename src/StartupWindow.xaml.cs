@@ -226,9 +226,8 @@ $list | ConvertTo-Json -Depth 2
         var result = RunPS(cmd);
 
         // Success is detected only by the absence of these words in the combined output, so
-        // RunPS's own "Erreur:" and "Timeout" strings matter: "Timeout" contains neither word and
-        // is treated as success.
-        if (result.Contains("Erreur") || result.Contains("Error"))
+        // RunPS's own "Erreur:" and "Timeout" strings matter: a killed script is a failure too.
+        if (result.Contains("Erreur") || result.Contains("Error") || result == "Timeout")
         {
             btn.IsEnabled = true;
             btn.Content   = "Désactiver";
@@ -302,6 +301,9 @@ $list | ConvertTo-Json -Depth 2
             p.StartInfo.ArgumentList.Add("-");
             p.Start();
             p.StandardInput.WriteLine(prefix + cmd);
+            // "-Command -" runs a statement that spans lines, such as try/catch, only once a blank
+            // line follows it.
+            p.StandardInput.WriteLine();
             p.StandardInput.Close();
             // Both streams are read while waiting, so the time limit (30 seconds unless the caller
             // gives its own) counts from the start and neither stream can stall the other.
