@@ -307,12 +307,12 @@ $list | ConvertTo-Json -Depth 2
             p.StandardInput.Close();
             // Both streams are read while waiting, so the time limit (30 seconds unless the caller
             // gives its own) counts from the start and neither stream can stall the other.
-            var searchOut = p.StandardOutput.ReadToEndAsync();
-            var searchErr = p.StandardError.ReadToEndAsync();
+            var stdout = p.StandardOutput.ReadToEndAsync();
+            var stderr = p.StandardError.ReadToEndAsync();
             // On timeout the process is killed and the caller gets "Timeout" instead of script
             // output.
             if (!p.WaitForExit(timeoutMs)) { p.Kill(); return "Timeout"; }
-            return (searchOut.Result + searchErr.Result).Trim();
+            return (stdout.Result + stderr.Result).Trim();
         }
         catch (Exception ex) { return $"Erreur: {ex.Message}"; }
     }
