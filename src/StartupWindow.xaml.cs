@@ -36,8 +36,7 @@ public partial class StartupWindow : Window
 
         // Loading spawns PowerShell, so it runs off the UI thread; rendering resumes on the UI
         // thread after the await.
-        var programs = await Task.Run(LoadStartupPrograms);
-        _programs = programs;
+        _programs = await Task.Run(LoadStartupPrograms);
         RenderPrograms();
     }
 
@@ -109,9 +108,7 @@ $list | ConvertTo-Json -Depth 2
 
         for (int i = 0; i < _programs.Count; i++)
         {
-            var prog = _programs[i];
-            var row  = CreateProgramRow(prog, i);
-            ProgramsPanel.Children.Add(row);
+            ProgramsPanel.Children.Add(CreateProgramRow(_programs[i], i));
         }
     }
 
@@ -249,7 +246,7 @@ $list | ConvertTo-Json -Depth 2
                 Child = new TextBlock { Text = "✓ Désactivé", FontSize = 12, Foreground = new SolidColorBrush(Color.FromRgb(0x4A, 0xDE, 0x80)) }
             };
             btn.Visibility = Visibility.Collapsed;
-            var grid = (Grid)((Border)row).Child;
+            var grid = (Grid)row.Child;
             // Goes in column 2 where the now collapsed button sat, so the badge replaces it in
             // place.
             Grid.SetColumn(doneBadge, 2);
