@@ -68,7 +68,7 @@ public partial class MainWindow : Window
             var result = await Task.Run(() => StartupWindow.RunPS(task.Command, task.TimeoutMs));
             ran++;
 
-            if (result.Contains("Erreur") || result.Contains("Error") || result == "Timeout")
+            if (StartupWindow.IsFailure(result))
                 failures.Add($"{task.Name} : {result}");
         }
 

@@ -222,9 +222,7 @@ $list | ConvertTo-Json -Depth 2
         // exits.
         var result = RunPS(cmd);
 
-        // Success is detected only by the absence of these words in the combined output, so
-        // RunPS's own "Erreur:" and "Timeout" strings matter: a killed script is a failure too.
-        if (result.Contains("Erreur") || result.Contains("Error") || result == "Timeout")
+        if (IsFailure(result))
         {
             btn.IsEnabled = true;
             btn.Content   = "Désactiver";
@@ -271,6 +269,11 @@ $list | ConvertTo-Json -Depth 2
     }
 
     private void BtnClose_Click(object s, RoutedEventArgs e) => Close();
+
+    // Success is detected only by the absence of these words in the combined output, so RunPS's
+    // own "Erreur:" and "Timeout" results matter: a killed script is a failure too.
+    internal static bool IsFailure(string result) =>
+        result.Contains("Erreur") || result.Contains("Error") || result == "Timeout";
 
     internal static string RunPS(string cmd, int timeoutMs = 30000)
     {
